@@ -29,6 +29,9 @@ namespace Dratanor.Agent.TrayIcon
         {
             if (disposing && (components != null))
             {
+                // Mono's NotifyIcon does not join the container it is given; left to its finalizer,
+                // it crashes the exit once the X connection is closed.
+                MainAgentTrayIcon.Dispose();
                 components.Dispose();
             }
             base.Dispose(disposing);

@@ -21,8 +21,9 @@ namespace Dratanor.Agent.TrayIcon
         { }
 
         /// <summary>
-        /// A local Cancel sets the event, and the wait callback then calls Cancel again. That
-        /// second call does nothing because the token is already cancelled, so the loop ends.
+        /// A local Cancel sets the event, and the wait callback then runs too. It skips Cancel when
+        /// the token is already cancelled, so the loop ends, and it never touches a source that
+        /// was cancelled here and disposed before the callback ran.
         /// </summary>
         protected IpcNamedCancellationTokenSource(EventWaitHandle handle) : base()
         {
@@ -31,7 +32,7 @@ namespace Dratanor.Agent.TrayIcon
             //This registers a ThreadPool work item that will be executed when the named EventWaitHandle is *SET* in ANY instance of the current executable
             ThreadPool.RegisterWaitForSingleObject(
                 handle,                     //the named EventWaitHandle that may be set by other instances running
-                (s, to) => Cancel(),        //inside ThreadPool's context, cancel the current instance's CTS
+                (s, to) => { if (!IsCancellationRequested) Cancel(); },        //inside ThreadPool's context, cancel the current instance's CTS
                 null,                       //no state required, action already is enough
                 -1,                         //no timeout
                 true                        //execute callback action only once.

@@ -128,7 +128,16 @@ namespace Dratanor.Agent.TrayIcon
                 // DestroyHandle runs once; repeated calls only suppress finalization.
                 if (!disposedValue)
                 {
-                    DestroyHandle();
+                    try
+                    {
+                        DestroyHandle();
+                    }
+                    catch (InvalidCastException)
+                    {
+                        // Mono's WinForms casts the window to a Control while destroying it and
+                        // throws for a NativeWindow that is none; the handle then ends with the
+                        // process, so the exit path goes on.
+                    }
                     disposedValue = true;
                 }
 

@@ -72,9 +72,11 @@ namespace Dratanor.Agent.TrayIcon
             Application.AddMessageFilter(osTerminationMsgListener);
 
             //[Initialize MayTray component] Use Exit() or an O.S. message-signal to stop the component and this ApplicationContext (the app)
-            Application.Run(new TrayIconApplicationContext(new AgentTrayIcon(isJitIsEnabled, AgentInstallationFolderFinderFactory())));
-            // The using declarations then dispose the filter, the enforcer and the token source,
-            // in that order.
+            using var trayIconContext = new TrayIconApplicationContext(new AgentTrayIcon(isJitIsEnabled, AgentInstallationFolderFinderFactory()));
+            Application.Run(trayIconContext);
+            // The using declarations then dispose the context (and with it the tray icon), the
+            // filter, the enforcer and the token source, in that order. Application.Run does not
+            // dispose the context, and on Mono a NotifyIcon left to its finalizer crashes the exit.
             return ExitCode.Success;
         }
 

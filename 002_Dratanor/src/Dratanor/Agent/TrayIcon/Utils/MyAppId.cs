@@ -1,3 +1,4 @@
+using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
@@ -17,7 +18,20 @@ namespace Dratanor.Agent.TrayIcon.Utils
         /// <summary>
         /// Returns the SID of the current Windows user, or an empty string if it is not available.
         /// </summary>
-        private static string CurrentUserName { get; } = WindowsIdentity.GetCurrent(false)?.User.Value ?? string.Empty;        
+        private static string CurrentUserName { get; } = GetCurrentUserSid();
+
+        private static string GetCurrentUserSid()
+        {
+            try
+            {
+                return WindowsIdentity.GetCurrent(false)?.User.Value ?? string.Empty;
+            }
+            catch (NotImplementedException)
+            {
+                // Mono implements neither GetCurrent(bool) nor User.
+                return string.Empty;
+            }
+        }
 
         /// <inheritdoc cref="AppGuid"/>
         /// <inheritdoc cref="AppAssemblyName"/>
