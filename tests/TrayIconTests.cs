@@ -1,12 +1,12 @@
+extern alias TrayIcon;
+
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using Dratanor.Agent.TrayIcon;
-using Dratanor.Agent.TrayIcon.Utils;
-using Elderen.Agent.ApplicationControl.Helpers;
+using TrayIcon::Dratanor.Agent.TrayIcon;
+using TrayIcon::Elderen.Agent.ApplicationControl.Helpers;
 using Microsoft.Win32;
 using Xunit;
 

@@ -19,15 +19,11 @@ using System.Security.Principal;
 using Elderen.Agent.ApplicationControl.Models;
 using System.IO;
 using Elderen.Data.Contracts.Agent.ApplicationControl.Actions;
-using Elderen.Parameters;
 using System.ServiceModel;
 using Duende.IdentityModel.OidcClient.Results;
 using File = System.IO.File;
 using Zendedex.Diagnostics;
-using Zendedex.Reflection;
-using Zendedex.Resolution;
 using Microsoft.IdentityModel.JsonWebTokens;
-using Zendedex.Caching.Internals;
 using Elderen.Security;
 using Elderen.Agent.Security.Cryptography.Algorithms;
 using Microsoft.Extensions.Hosting;
@@ -36,7 +32,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Elderen.Agent.Resolution;
 using ApprovalMetadata = Zendedex.Data.Contracts.Constants.ApprovalMetadata;
 using Dratanor.PrivMan.Agent;
-using Zendedex.Security;
 using System.Reflection;
 
 namespace Elderen.ApplicationControl.RalleMex
@@ -580,6 +575,25 @@ namespace Elderen.ApplicationControl.RalleMex
             }
         }
 
+
+        /// <summary>
+        /// Asks the agent for the action, takes the settings it carries and returns its XAML. An
+        /// unknown id throws.
+        /// </summary>
+        private string LoadXaml(Guid actionId)
+        {
+            var action = ElderenAgentControl.GetLocalControl().GetDisplayXamlAction(actionId);
+
+            this._requireAuthentication = action.RequireAuthentication;
+            this._userGroupSid = action.UserGroupSid;
+            this._verifyGroupMembershipViaDC = action.VerifyGroupMembershipViaDC;
+            this._verifyGroupMembershipViaDCOption = action.VerifyGroupMembershipViaDCOption;
+            this._offlineFallbackAllowed = action.OfflineFallbackAllowed;
+            this._isEndpointApproval = action.IsEndpointApproval;
+            this._authenticatorConfig = action.AuthenticatorConfiguration;
+
+            return action.Xaml;
+        }
 
         private void ProcessTraditionalApprovalPostJustification()
         {

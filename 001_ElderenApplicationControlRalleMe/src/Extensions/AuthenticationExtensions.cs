@@ -37,7 +37,7 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
                     p += size;
                     // Each entry holds the SID pointer in its first eight bytes and the attribute
                     // flags at offset 8.
-                    var group = new IntPtr(BitConverter.ToUInt64(groupSize, 0));
+                    var group = new IntPtr((long)BitConverter.ToUInt64(groupSize, 0));
                     if ((BitConverter.ToUInt32(groupSize, 8) & AdvApi.SE_GROUP_ENABLED) != 0)
                     {
                         string sidString = AdvApi.ConvertSidToStringSid2(group);

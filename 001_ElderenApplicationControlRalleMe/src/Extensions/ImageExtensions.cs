@@ -29,7 +29,7 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
         /// Throws FormatException for text that is not valid Base64. The bitmap is not frozen, so
         /// it can be used only on the thread that created it.
         /// </summary>
-        public static ImageSource FromBase64String(string encodedString)
+        public static ImageSource FromBase64String(this string encodedString)
         {
             var imageBytes = Convert.FromBase64String(encodedString);
 

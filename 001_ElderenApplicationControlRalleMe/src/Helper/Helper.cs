@@ -183,7 +183,7 @@ namespace Elderen.ApplicationControl.RalleMex.Helper
 
             // The link opens through the shell with its NavigateUri; a hyperlink without one
             // throws a NullReferenceException here.
-            Process.Start(link.NavigateUri.ToString());
+            System.Diagnostics.Process.Start(link.NavigateUri.ToString());
         }
     }
 

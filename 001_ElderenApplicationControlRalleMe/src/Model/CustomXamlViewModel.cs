@@ -1,13 +1,10 @@
 using Elderen.Agent;
-using Elderen.ApplicationControl.RalleMex.Counters;
 using Elderen.ApplicationControl.RalleMex.Extensions;
 using Elderen.ApplicationControl.RalleMex.Helper;
 using Elderen.ApplicationControl.RalleMex.Resources;
 using Elderen.ApplicationControl.RalleMex.Utils;
 using Elderen.ApplicationControl.RalleMex.Views;
-using Elderen.Collections;
 using Elderen.Cryptography;
-using Elderen.Data.Contracts.Agent;
 using Elderen.Data.Contracts.Agent.Approval;
 using Elderen.Data.Contracts.Agent.ApplicationControl.Actions;
 using Elderen.Diagnostics;

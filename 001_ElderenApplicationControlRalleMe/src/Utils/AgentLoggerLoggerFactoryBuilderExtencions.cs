@@ -1,4 +1,3 @@
-using Elderen.Agent.ApplicationControl.Actions;
 using Microsoft.Extensions.Logging;
 
 namespace Elderen.ApplicationControl.RalleMex.Utils;

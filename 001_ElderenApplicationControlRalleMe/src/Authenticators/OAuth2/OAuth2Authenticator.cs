@@ -24,7 +24,7 @@ internal sealed class OAuth2Authenticator : OAuth2AuthenticatorBase, IAuthentica
     {
         Options = option;
         OidcOption = FromOAuthOption(option);
-        OidcOption.LoggerFactory.AddAgentInternalLoggerProvider(LogMessagePrefix + " - OidcClient Internal");
+        AgentLoggerLoggerFactoryBuilderExtensions.AddAgentInternalLoggerProvider(OidcOption.LoggerFactory, LogMessagePrefix + " - OidcClient Internal");
     }
 
     public OAuth2Options Options { get; }

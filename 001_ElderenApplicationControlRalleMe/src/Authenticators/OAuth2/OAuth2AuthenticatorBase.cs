@@ -8,7 +8,7 @@ namespace Elderen.ApplicationControl.RalleMex.Authenticators.OAuth2;
 internal abstract class OAuth2AuthenticatorBase : IAuthenticator
 {
     /// <inheritdoc />
-    public virtual Task<(bool isAvailable, string message)> IsAvailableAsync(
+    public virtual Task<(bool Available, string Information)> IsAvailableAsync(
         CancellationToken cancellationToken = default)
     {
         // Only checks that some network interface is up; it does not check that the identity

@@ -77,7 +77,7 @@ namespace Elderen.ApplicationControl.RalleMex.Authenticators.Windows
         {
             try
             {
-                using (new SimpleImpersonation.UserCredentials(userNameWithDomain, password).LogonUser(AuthenticationExtensions.GetLogonType(), SimpleImpersonation.LogonProvider.Default))
+                using (new SimpleImpersonation.UserCredentials(userNameWithDomain, password).LogonUser((SimpleImpersonation.LogonType)AuthenticationExtensions.GetLogonType(), SimpleImpersonation.LogonProvider.Default))
                 {
                     // Login succeed.
                     return true;

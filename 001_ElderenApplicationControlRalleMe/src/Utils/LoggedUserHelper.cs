@@ -8,7 +8,7 @@ namespace Elderen.ApplicationControl.RalleMex.Utils;
 /// <summary>
 /// Core logic for querying Active Directory information of the currently logged-in user.
 /// </summary>
-public static class LogedUserHelper
+public static class LoggedUserHelper
 {
     /// <summary>
     /// Returns the User Principal Name for the logged-in user,
