@@ -3,6 +3,7 @@
 // service, so they are serializable.
 using System;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Xml.Linq;
 
 namespace Elderen.Data.Contracts.Agent.Approval
@@ -19,22 +20,27 @@ namespace Elderen.Data.Contracts.Agent.Approval
     [Serializable]
     public class MetadataValue
     {
+        // Kept in its expanded "{namespace}name" form: XName is not serializable on every runtime.
+        private readonly string _name;
+
         public MetadataValue(XName name, object value)
         {
-            Name = name;
+            _name = name.ToString();
             Value = value;
         }
 
-        public XName Name { get; }
+        public XName Name => XName.Get(_name);
         public object Value { get; set; }
     }
 
     [Serializable]
-    public class MetadataValueCollection : KeyedCollection<XName, MetadataValue>
+    public class MetadataValueCollection : Collection<MetadataValue>
     {
         public void Add(XName name, object value) => Add(new MetadataValue(name, value));
 
-        protected override XName GetKeyForItem(MetadataValue item) => item.Name;
+        public bool Contains(XName name) => this.Any(value => value.Name == name);
+
+        public MetadataValue this[XName name] => this.First(value => value.Name == name);
     }
 
     [Serializable]
