@@ -198,6 +198,18 @@ namespace Security.Tests
         }
     }
 
+    public class StringExtensionsTests
+    {
+        [Theory]
+        [InlineData("/actionId:0f6b2d4e", "0f6b2d4e")]
+        [InlineData("/oauth2redirect:com.dratanor.privman.agent://oauth2redirect/?state=a", "com.dratanor.privman.agent://oauth2redirect/?state=a")]
+        [InlineData("/policyId", "/policyId")]
+        public void ArgumentValueIsTheTextAfterTheFirstColon(string argument, string value)
+        {
+            Assert.Equal(value, Elderen.ApplicationControl.RalleMex.Utils.StringExtensions.RightOf(argument, ':'));
+        }
+    }
+
     public class AssemblyResolverTests
     {
         private static System.Reflection.AssemblyName Name(string version) => new System.Reflection.AssemblyName($"Contoso.Actions, Version={version}");

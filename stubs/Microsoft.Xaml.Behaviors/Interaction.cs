@@ -6,6 +6,7 @@ using System.Collections.Specialized;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Markup;
 using System.Windows.Media.Animation;
 
 namespace Microsoft.Xaml.Behaviors
@@ -54,6 +55,7 @@ namespace Microsoft.Xaml.Behaviors
         protected override Freezable CreateInstanceCore() => new TriggerActionCollection();
     }
 
+    [ContentProperty(nameof(Actions))]
     public abstract class TriggerBase : Animatable
     {
         private static readonly DependencyProperty ActionsProperty =
@@ -91,21 +93,30 @@ namespace Microsoft.Xaml.Behaviors
         }
     }
 
+    /// <summary>
+    /// Runs its actions each time the element raises the named event. XAML sets EventName before it
+    /// adds the trigger to an element.
+    /// </summary>
     public class EventTrigger : TriggerBase
     {
-        private readonly string _eventName;
         private Delegate _handler;
         private EventInfo _event;
 
+        public EventTrigger()
+        {
+        }
+
         public EventTrigger(string eventName)
         {
-            _eventName = eventName;
+            EventName = eventName;
         }
+
+        public string EventName { get; set; }
 
         protected override void OnAttached()
         {
-            _event = AssociatedObject.GetType().GetEvent(_eventName)
-                ?? throw new ArgumentException($"'{AssociatedObject.GetType().Name}' has no event '{_eventName}'.");
+            _event = AssociatedObject.GetType().GetEvent(EventName)
+                ?? throw new ArgumentException($"'{AssociatedObject.GetType().Name}' has no event '{EventName}'.");
             var invoke = typeof(EventTrigger).GetMethod(nameof(OnEvent), BindingFlags.NonPublic | BindingFlags.Instance);
             _handler = Delegate.CreateDelegate(_event.EventHandlerType, this, invoke);
             _event.AddEventHandler(AssociatedObject, _handler);
@@ -118,7 +129,7 @@ namespace Microsoft.Xaml.Behaviors
 
         private void OnEvent(object sender, EventArgs eventArgs) => InvokeActions(eventArgs);
 
-        protected override Freezable CreateInstanceCore() => new EventTrigger(_eventName);
+        protected override Freezable CreateInstanceCore() => new EventTrigger(EventName);
     }
 
     public abstract class TriggerAction : Animatable
