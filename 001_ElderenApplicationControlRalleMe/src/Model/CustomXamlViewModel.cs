@@ -1239,6 +1239,7 @@ namespace Elderen.ApplicationControl.RalleMex.Model
         {
             _isMSIElevateHelper = TargetProcessProgramFileSpec?.EndsWith("MSIElevateHost.exe") ?? false;
 
+            ProcessTimer.Start();
             StartMonitoringForTargetProccessBeingAlive();
         }
 
