@@ -21,21 +21,22 @@ namespace Security.Tests
         /// <summary>Runs the action with HKLM InstallFolder set to the value (or removed for null), then restores it.</summary>
         private static void WithInstallFolder(string folder, Action action)
         {
+            static void Set(object value)
+            {
+                using var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Elderen\Agent");
+                if (value == null) key.DeleteValue("InstallFolder", false);
+                else key.SetValue("InstallFolder", value);
+            }
+
             object saved = Registry.GetValue(AgentKey, "InstallFolder", null);
             try
             {
-                using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Elderen\Agent"))
-                {
-                    if (folder == null) key.DeleteValue("InstallFolder", false);
-                    else key.SetValue("InstallFolder", folder);
-                }
+                Set(folder);
                 action();
             }
             finally
             {
-                using var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Elderen\Agent");
-                if (saved == null) key.DeleteValue("InstallFolder", false);
-                else key.SetValue("InstallFolder", saved);
+                Set(saved);
             }
         }
 
@@ -46,9 +47,9 @@ namespace Security.Tests
         private static string CopyStandInInstallFolder()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "AgentPrograms", "bin", "install")))
+            string source;
+            while (!Directory.Exists(source = Path.Combine(dir.FullName, "stubs", "AgentPrograms", "bin", "install")))
                 dir = dir.Parent;
-            string source = Path.Combine(dir.FullName, "stubs", "AgentPrograms", "bin", "install");
             string target = Path.Combine(Path.GetTempPath(), "trayicon-" + Guid.NewGuid().ToString("N"));
             foreach (string file in Directory.GetFiles(source, "*.exe", SearchOption.AllDirectories))
             {
