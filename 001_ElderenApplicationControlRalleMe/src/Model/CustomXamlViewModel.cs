@@ -1634,9 +1634,9 @@ namespace Elderen.ApplicationControl.RalleMex.Model
                     return;
                 }
             }
-            // onSuccess runs only when the user is authenticated, either from earlier or from the
-            // inline step above.
-            if (IsUserAuthenticated.GetValueOrDefault() && onSuccess != null)
+            // onSuccess runs when no authentication is required, or when the user is authenticated,
+            // either from earlier or from the inline step above.
+            if ((!RequireAuthentication || IsUserAuthenticated.GetValueOrDefault()) && onSuccess != null)
             {
                 onSuccess();
             }
