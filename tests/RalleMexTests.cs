@@ -50,6 +50,20 @@ namespace Security.Tests
             Assert.Equal(new[] { "openid", "profile", "api://3f2a9c1e-5b7d-4e8f-9a0b-1c2d3e4f5a6b/privman.action.auth" }, oauth.Options.Scopes);
         }
 
+        [Fact]
+        public async System.Threading.Tasks.Task EachLocalAccountChallengePromptsAgain()
+        {
+            var local = (WindowsLocalUserAuthenticator)AuthenticatorFactory.CreateAuthenticator(new AuthenticatorOptionDataOnView
+            {
+                ChallengeType = "WindowsLocalAccount", Message = "Prove it", WindowTitle = "Setup", MaximumAuthenticationAttempts = 1,
+            });
+            local.CurrentFocusedWindowHandle = 1;
+
+            // Off Windows the credential prompt cannot load, so each challenge that prompts throws.
+            await Assert.ThrowsAsync<DllNotFoundException>(() => local.DoChallengeAsync());
+            await Assert.ThrowsAsync<DllNotFoundException>(() => local.DoChallengeAsync());
+        }
+
         [Theory]
         [InlineData("WindowsHello", typeof(NotImplementedException))]
         [InlineData("WindowsHelloWithLocalAccountFallBack", typeof(NotImplementedException))]
@@ -198,6 +212,34 @@ namespace Security.Tests
         }
     }
 
+    public class AgentControlTests
+    {
+        [Fact]
+        public void LocalControlProxyLoadsTheActionFromTheAgentService()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            string service;
+            while (!File.Exists(service = Path.Combine(dir.FullName, "stubs", "AgentService", "bin", "Debug", "net48", "AgentService.exe")))
+                dir = dir.Parent;
+            using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{service}\"")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+            });
+            try
+            {
+                while (!process.StandardOutput.ReadLine().StartsWith("Agent service stand-in")) { }
+
+                var action = Elderen.ApplicationControl.RalleMex.Agent.ElderenAgentControl.GetLocalControl().GetDisplayXamlAction(new Guid("0f6b2d4e-8a1c-4b3f-9e57-3c2a1d0b8f94"));
+
+                Assert.Contains("<Window", action.Xaml);
+            }
+            finally
+            {
+                process.Kill();
+            }
+        }
+    }
+
     public class StringExtensionsTests
     {
         [Theory]
@@ -226,6 +268,23 @@ namespace Security.Tests
             using var resolver = new AssemblyResolver(Array.Empty<AssemblyResolverPath>(), allowNewer, shadowCopy: false);
 
             Assert.Equal(matches, resolver.DoAssemblyNamesMatch(Name(requested), Name(found), matchVersion, matchMinor: matchMinor));
+        }
+
+        [Fact]
+        public void DisposedResolverNoLongerPreloadsReferences()
+        {
+            string id = Guid.NewGuid().ToString("N");
+            string referencePath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "resolver-" + id)).FullName;
+            string referenced = Path.Combine(referencePath, "Referenced" + id + ".dll");
+            string loaded = Path.Combine(Path.GetTempPath(), "Loaded" + id + ".dll");
+            var compiler = new Microsoft.CSharp.CSharpCodeProvider();
+            compiler.CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters { OutputAssembly = referenced }, "public class Base {}");
+            compiler.CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters(new[] { referenced }) { OutputAssembly = loaded }, "public class Derived : Base {}");
+
+            new AssemblyResolver(new[] { new AssemblyResolverPath { Path = referencePath, Match = new System.Text.RegularExpressions.Regex(".*") } }, shadowCopy: false).Dispose();
+            System.Reflection.Assembly.LoadFrom(loaded);
+
+            Assert.DoesNotContain(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "Referenced" + id);
         }
     }
 }

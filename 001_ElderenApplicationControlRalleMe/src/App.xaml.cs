@@ -621,9 +621,9 @@ namespace Elderen.ApplicationControl.RalleMex
         }
         /// <summary>
         /// The caller guarantees _approvalTypeId has a value. CreateApprovalRequest reports
-        /// failures itself and returns null instead of throwing.
+        /// failures itself and returns null instead of throwing; false then tells the caller.
         /// </summary>
-        private void RecordAsyncEndpointApproval(CustomXamlViewModel model)
+        private bool RecordAsyncEndpointApproval(CustomXamlViewModel model)
         {
             var metadata = this.GetMetadata(true);
             metadata.Add(AsyncSendApprovalRequestXName, true);
@@ -639,7 +639,7 @@ namespace Elderen.ApplicationControl.RalleMex
             }
 
             metadata.Add(IsEndpointApproval, true);
-            this.CreateApprovalRequest(this._approvalTypeId.Value, metadata);
+            return this.CreateApprovalRequest(this._approvalTypeId.Value, metadata) != null;
         }
         private void ProcessEndpointApprovalPostJustification(CustomXamlViewModel model)
         {
@@ -647,11 +647,12 @@ namespace Elderen.ApplicationControl.RalleMex
             {
                 try
                 {
-                    RecordAsyncEndpointApproval(model);
-
                     // Success here means the request was recorded asynchronously. The program is
-                    // released without waiting for a decision.
-                    this.CloseTheHelperAppWithSuccessStatus();
+                    // released without waiting for a decision; a failed request keeps it held.
+                    if (RecordAsyncEndpointApproval(model))
+                    {
+                        this.CloseTheHelperAppWithSuccessStatus();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -1235,7 +1236,7 @@ namespace Elderen.ApplicationControl.RalleMex
             // swallowed so error reporting never throws.
             if (System.Diagnostics.EventLog.Exists("Elderen"))
             {
-                System.Diagnostics.EventLog log = new System.Diagnostics.EventLog("Elderen");
+                using System.Diagnostics.EventLog log = new System.Diagnostics.EventLog("Elderen");
                 log.Source = "Elderen Agent";
 
                 try

@@ -1,4 +1,6 @@
+using System.Collections;
 using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
 
 using Elderen.Agent;
 using Elderen.Agent.Services;
@@ -9,16 +11,27 @@ public static class ElderenAgentControl
 {
 	public static string LocalControlUrl => "ipc://Elderen.Agent/LocalControlIpc.rem";
 
+	private static readonly object ChannelLock = new();
+
 	public static ILocalControl GetLocalControl()
 	{
-		// Secure impersonation lets the agent act with the caller's identity.
-		ChannelDataStore channelDataStore = new(new[] { LocalControlUrl });
-		channelDataStore["tokenimpersonationlevel"] = "Impersonation";
-		channelDataStore["secure"] = true;
-		channelDataStore["name"] = "ElderenAgentIpc";
+		// Secure impersonation lets the agent act with the caller's identity. These settings take
+		// effect on the client channel, registered once and ranked above the agent environment's.
+		lock (ChannelLock)
+		{
+			if (ChannelServices.GetChannel("ElderenAgentIpc") == null)
+			{
+				Hashtable channelProperties = new();
+				channelProperties["tokenimpersonationlevel"] = "Impersonation";
+				channelProperties["secure"] = true;
+				channelProperties["name"] = "ElderenAgentIpc";
+				channelProperties["priority"] = 2;
+				ChannelServices.RegisterChannel(new IpcClientChannel(channelProperties, null), false);
+			}
+		}
 
 		ILocalControl localControl =
-			(ILocalControl)Activator.GetObject(typeof(ILocalControl), LocalControlUrl, channelDataStore);
+			(ILocalControl)Activator.GetObject(typeof(ILocalControl), LocalControlUrl);
 
 		// Touches the proxy's channel sink properties so the channel is set up here rather than on
 		// first use.

@@ -41,9 +41,8 @@ namespace Elderen.ApplicationControl.RalleMex.Authenticators
         internal virtual string GetMaxAgeExtraQueryParameter()
         {
             var forceReauthenticationAfter = IsToForceLogin ? MinimalEntraIdMaxAge : ForceReauthenticationAfter;
-            // TotalSeconds may hold a fraction, and ToString uses the current culture, so
-            // non-whole values can carry a decimal part.
-            return forceReauthenticationAfter.TotalSeconds.ToString(); //number of seconds, fractions should not be used. @see https://learn.microsoft.com/en-us/entra/identity-platform/v2-protocols-oidc#request-an-id-token-using-the-implicit-flow
+            // Whole seconds, written the same in every culture.
+            return ((long)forceReauthenticationAfter.TotalSeconds).ToString(System.Globalization.CultureInfo.InvariantCulture); //number of seconds, fractions should not be used. @see https://learn.microsoft.com/en-us/entra/identity-platform/v2-protocols-oidc#request-an-id-token-using-the-implicit-flow
         }
 
         public virtual bool UseEdgeDesktopBrowser { get; set; }

@@ -35,10 +35,10 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
                 {
                     Array.Copy(gsb, p, groupSize, 0, size);
                     p += size;
-                    // Each entry holds the SID pointer in its first eight bytes and the attribute
-                    // flags at offset 8.
-                    var group = new IntPtr((long)BitConverter.ToUInt64(groupSize, 0));
-                    if ((BitConverter.ToUInt32(groupSize, 8) & AdvApi.SE_GROUP_ENABLED) != 0)
+                    // Each entry holds the SID pointer in its first IntPtr.Size bytes and the
+                    // attribute flags right after it.
+                    var group = IntPtr.Size == 8 ? new IntPtr(BitConverter.ToInt64(groupSize, 0)) : new IntPtr(BitConverter.ToInt32(groupSize, 0));
+                    if ((BitConverter.ToUInt32(groupSize, IntPtr.Size) & AdvApi.SE_GROUP_ENABLED) != 0)
                     {
                         string sidString = AdvApi.ConvertSidToStringSid2(group);
                         retVal.Add(sidString);
@@ -143,9 +143,6 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
                 // name.
                 machineDomain = null;
                 userDomain = null;
-                // This flag is set only on the UPN path, so only that form gets the second logon
-                // attempt below.
-                hasDomainSlashMachine = true;
             }
             else if (accountName.Contains("\\"))
             {
@@ -161,6 +158,9 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
 
                 username = loginTokens[1];
                 machineDomain = loginTokens[0];
+                // This flag is set only on the domain\username path, so only that form gets the
+                // second logon attempt below, with the secondary name's domain.
+                hasDomainSlashMachine = true;
             }
             else
             {
@@ -206,8 +206,8 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
             }
             if (diagEx != null)
             {
-                // Only a UPN account name gets a second attempt.
-                if (!hasDomainSlashMachine)
+                // Only a domain\username account name with a secondary domain gets a second attempt.
+                if (!hasDomainSlashMachine || string.IsNullOrEmpty(userDomain))
                 {
                     throw diagEx;
                 }
@@ -215,8 +215,7 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
                 {
                     try
                     {
-                        // This is the same UPN, now with the secondary name's domain. Without one,
-                        // userDomain is still null and the arguments repeat the first call.
+                        // This is the same user name, now with the secondary name's domain.
                         retVal = Logon.LogonUser(username, userDomain, passwordBox.Password, (LogonType)GetLogonType(), LogonProvider.Default);
                     }
                     catch

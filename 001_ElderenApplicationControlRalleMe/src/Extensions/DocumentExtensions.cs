@@ -8,14 +8,14 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
     {
         /// <summary>
         /// Walks a flow document depth first, calling the action on an element before visiting its
-        /// children. An element matches when TTextElement is its runtime type or derives from it,
-        /// so with TTextElement = Block no Paragraph is passed.
+        /// children. An element matches when its runtime type is TTextElement or derives from it,
+        /// so with TTextElement = Block every Paragraph is passed.
         /// </summary>
         public static void ForEach<TTextElement>(this IEnumerable<Block> blocks, Action<TTextElement> action) where TTextElement : TextElement
         {
             foreach (var block in blocks)
             {
-                if (block.GetType().IsAssignableFrom(typeof(TTextElement)))
+                if (typeof(TTextElement).IsAssignableFrom(block.GetType()))
                 {
                     action(block as TTextElement);
                 }
@@ -48,7 +48,7 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
         {
             foreach (var rowGroup in rowGroups)
             {
-                if (rowGroup.GetType().IsAssignableFrom(typeof(TTextElement)))
+                if (typeof(TTextElement).IsAssignableFrom(rowGroup.GetType()))
                 {
                     action(rowGroup as TTextElement);
                 }
@@ -60,7 +60,7 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
         {
             foreach (var row in rows)
             {
-                if (row.GetType().IsAssignableFrom(typeof(TTextElement)))
+                if (typeof(TTextElement).IsAssignableFrom(row.GetType()))
                 {
                     action(row as TTextElement);
                 }
@@ -72,7 +72,7 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
         {
             foreach (var tableCell in tableCells)
             {
-                if (tableCell.GetType().IsAssignableFrom(typeof(TTextElement)))
+                if (typeof(TTextElement).IsAssignableFrom(tableCell.GetType()))
                 {
                     action(tableCell as TTextElement);
                 }
@@ -84,7 +84,7 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
         {
             foreach (var listItem in listItems)
             {
-                if (listItem.GetType().IsAssignableFrom(typeof(TTextElement)))
+                if (typeof(TTextElement).IsAssignableFrom(listItem.GetType()))
                 {
                     action(listItem as TTextElement);
                 }
@@ -96,7 +96,7 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
         {
             foreach (var inline in inlines)
             {
-                if (inline.GetType().IsAssignableFrom(typeof(TTextElement)))
+                if (typeof(TTextElement).IsAssignableFrom(inline.GetType()))
                 {
                     action(inline as TTextElement);
                 }

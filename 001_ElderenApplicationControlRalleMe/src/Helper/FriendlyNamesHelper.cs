@@ -99,7 +99,10 @@ namespace Elderen.ApplicationControl.RalleMex.Helper
                 HResult hr = friendlyNameItem.GetDisplayName(SIGDN.NORMALDISPLAY, out pszString);
                 if (hr == HResult.Ok)
                 {
-                    return Marshal.PtrToStringAuto(pszString);
+                    // The shell allocates the name; it is freed once copied.
+                    string displayName = Marshal.PtrToStringAuto(pszString);
+                    Marshal.FreeCoTaskMem(pszString);
+                    return displayName;
                 }
                 else
                 {
@@ -240,7 +243,7 @@ namespace Elderen.ApplicationControl.RalleMex.Helper
 
             if (EventLog.Exists(eventLogName))
             {
-                EventLog eventLog = new EventLog(eventLogName) { Source = "Elderen Agent" };
+                using EventLog eventLog = new EventLog(eventLogName) { Source = "Elderen Agent" };
                 try
                 {
                     eventLog.WriteEntry("DisplayXamlAction: " + message, EventLogEntryType.Error);

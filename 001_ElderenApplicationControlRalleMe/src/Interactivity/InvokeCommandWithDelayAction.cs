@@ -99,7 +99,7 @@ namespace Elderen.ApplicationControl.RalleMex.Interactivity
         /// </summary>
         protected virtual void OnDelayPropertyChanged(TimeSpan? oldValue)
         {
-            if (Delay != null)
+            if (oldValue != null)
             {
                 StopTimer();
             }
@@ -184,6 +184,8 @@ namespace Elderen.ApplicationControl.RalleMex.Interactivity
         {
             if (Delay == null) { return; }
 
+            // A running countdown is stopped first, since Start does not restart a running timer.
+            StopTimer();
             // TimeRemaining is set before the timers start so the first displayed value is the
             // full delay.
             TimeRemaining = Delay;

@@ -217,6 +217,8 @@ namespace Elderen.ApplicationControl.RalleMex.Model
             try
             {
                 this.IsBusy = true;
+                // A sign-in from an earlier attempt does not count for this one.
+                this.IsUserAuthenticated = false;
 
                 // The count goes up before the sign-in, so a failed sign-in or a failed group
                 // check each use up an attempt.
@@ -233,6 +235,8 @@ namespace Elderen.ApplicationControl.RalleMex.Model
                     // Fail gracefully by wrapping the Win32Exception in a UIMessageException.
                     throw new UIMessageException(e.Message, e);
                 }
+                // The identity and its logon token are released when this attempt ends.
+                using var attemptIdentity = newIdentity;
 
                 // Confirm the user is a member of the authorized group.
                 if (!String.IsNullOrWhiteSpace(this.RequiredGroupMembershipSid))
@@ -248,6 +252,8 @@ namespace Elderen.ApplicationControl.RalleMex.Model
                 this.AuthenticatedByUserSid = newIdentity.User.Value;
                 this.AuthenticatedByUserName = newIdentity.Name;
 
+                // An error left by an earlier failed attempt is cleared.
+                this["Password"] = null;
                 this.IsUserAuthenticated = true;
             }
             catch (Exception e)

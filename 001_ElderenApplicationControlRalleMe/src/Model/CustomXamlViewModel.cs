@@ -2212,7 +2212,7 @@ namespace Elderen.ApplicationControl.RalleMex.Model
             // under the known-servers key.
             serverUrl = serverUrl.Replace("/Agent/", null);
 
-            var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(AmsSettingsKey, false);
+            using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(AmsSettingsKey, false);
 
             if (key == null)
             {
@@ -2247,7 +2247,7 @@ namespace Elderen.ApplicationControl.RalleMex.Model
             var sidBytes = new byte[currentUser.User.BinaryLength];
             currentUser.User.GetBinaryForm(sidBytes, 0);
 
-            var hashKey = new HMACSHA1(guid.ToByteArray());
+            using var hashKey = new HMACSHA1(guid.ToByteArray());
             byte[] hashSecret = hashKey.ComputeHash(sidBytes);
 
 
@@ -2275,7 +2275,7 @@ namespace Elderen.ApplicationControl.RalleMex.Model
             // big-endian 8-byte counter that is hashed.
             var timestampBytes = BitConverter.GetBytes(timestamp).Reverse().ToArray();
 
-            var msgHash = new HMACSHA1(secret);
+            using var msgHash = new HMACSHA1(secret);
             var timestampHash = msgHash.ComputeHash(timestampBytes);
 
             // The low nibble of the last hash byte picks a start index 0..15; with a 20-byte hash,

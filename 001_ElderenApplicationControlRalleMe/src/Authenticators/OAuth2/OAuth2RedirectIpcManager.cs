@@ -59,9 +59,9 @@ internal class OAuth2RedirectIpcManager
 	public static void ProcessOAuth2RedirectAndSendToIpcServer(string rawArgs)
 	{
 		if (rawArgs is null)
-			throw new ArgumentNullException(rawArgs, "No state on the Auth2Redirect response.");
+			throw new ArgumentNullException(nameof(rawArgs), "No state on the Auth2Redirect response.");
 		if (string.IsNullOrWhiteSpace(rawArgs))
-			throw new ArgumentException(rawArgs, "No state on the Auth2Redirect response. " + rawArgs);
+			throw new ArgumentException("No state on the Auth2Redirect response. " + rawArgs, nameof(rawArgs));
 		var authorizeResponse = new AuthorizeResponse(rawArgs);
 		// The state is required because it becomes the pipe name; an error response or an empty
 		// state is rejected here.

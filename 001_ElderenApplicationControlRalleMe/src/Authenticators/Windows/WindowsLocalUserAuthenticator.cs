@@ -49,7 +49,9 @@ namespace Elderen.ApplicationControl.RalleMex.Authenticators.Windows
             var windowsIdentity = WindowsIdentity.GetCurrent() ?? throw new InvalidOperationException(StringResources.CustomXamlViewModel_ErrorGettingTheCurrentUserIdentity);
             var userNameWithDomain = windowsIdentity.Name;
 
-            while (Options.MaximumAuthenticationAttempts-- > 0)
+            // Counted per challenge, so the options keep their limit for the next one.
+            var attemptsLeft = Options.MaximumAuthenticationAttempts;
+            while (attemptsLeft-- > 0)
             {
                 var loginSucceedOrFailOrNull = this.PromptAndAuthenticate(currentFocusedWindowHandle, userNameWithDomain);
 
@@ -58,7 +60,7 @@ namespace Elderen.ApplicationControl.RalleMex.Authenticators.Windows
                 if (loginSucceedOrFailOrNull == true) return true; // User provide valid credential and login successfully
 
                 // After the number of attempts, it will not wait or display any messages, proceeding directly to the following code to execute the failure logic..
-                if (Options.MaximumAuthenticationAttempts > 0) await Task.Delay(Options.WaitTimeBetweenAuthenticationAttempts, cancellationToken);
+                if (attemptsLeft > 0) await Task.Delay(Options.WaitTimeBetweenAuthenticationAttempts, cancellationToken);
             }
 
             return false; // User do not login after MaximumAuthenticationAttempts
@@ -294,19 +296,19 @@ namespace Elderen.ApplicationControl.RalleMex.Authenticators.Windows
 
                     try
                     {
-                        // Initialize with initial known length.
-                        userNamePtr = Marshal.AllocCoTaskMem(maxUserName);
-                        domainPtr = Marshal.AllocCoTaskMem(maxDomain);
-                        passwordPtr = Marshal.AllocCoTaskMem(maxPassword);
+                        // Initialize with initial known length, in characters of two bytes each.
+                        userNamePtr = Marshal.AllocCoTaskMem(maxUserName * 2);
+                        domainPtr = Marshal.AllocCoTaskMem(maxDomain * 2);
+                        passwordPtr = Marshal.AllocCoTaskMem(maxPassword * 2);
 
                         if (!CredUnPackAuthenticationBuffer(/*CRED_PACK.PROTECTED_CREDENTIALS*/ 1U, authBufferPtr, authBufferSize, userNamePtr, ref maxUserName, domainPtr, ref maxDomain, passwordPtr, ref maxPassword))
                         {
                             var lastWin32Error = Marshal.GetLastWin32Error();
                             if (lastWin32Error == 122) //The data area passed to a system call is too small.
                             {
-                                userNamePtr = Marshal.ReAllocCoTaskMem(userNamePtr, maxUserName);
-                                passwordPtr = Marshal.ReAllocCoTaskMem(passwordPtr, maxPassword);
-                                domainPtr = Marshal.ReAllocCoTaskMem(domainPtr, maxDomain);
+                                userNamePtr = Marshal.ReAllocCoTaskMem(userNamePtr, maxUserName * 2);
+                                passwordPtr = Marshal.ReAllocCoTaskMem(passwordPtr, maxPassword * 2);
+                                domainPtr = Marshal.ReAllocCoTaskMem(domainPtr, maxDomain * 2);
 
                                 if (!CredUnPackAuthenticationBuffer(1, authBufferPtr, authBufferSize, userNamePtr, ref maxUserName, domainPtr, ref maxDomain, passwordPtr, ref maxPassword))
                                 {
@@ -337,7 +339,8 @@ namespace Elderen.ApplicationControl.RalleMex.Authenticators.Windows
                 private static SecureString PtrToSecureString(nint p, int length)
                 {
                     SecureString sstr = new SecureString();
-                    for (int i = 0; i < length; i++)
+                    // The unpacked lengths count the terminating null, which is left out.
+                    for (int i = 0; i < length && Marshal.ReadInt16(p, i * 2) != 0; i++)
                     {
                         sstr.AppendChar((char)Marshal.ReadInt16(p, i * 2));
                     }

@@ -153,11 +153,18 @@ public class AssemblyResolver : MarshalByRefObject, IDisposable
 
                 // Only the name is compared here, so whatever version sits in the folder is
                 // preloaded; the first matching path wins.
-                AssemblyName loadedActiveAssName = AssemblyName.GetAssemblyName(requestedPath);
-                if (DoAssemblyNamesMatch(reference, loadedActiveAssName, false))
+                try
                 {
-                    Assembly.Load(loadedActiveAssName);
-                    break;
+                    AssemblyName loadedActiveAssName = AssemblyName.GetAssemblyName(requestedPath);
+                    if (DoAssemblyNamesMatch(reference, loadedActiveAssName, false))
+                    {
+                        Assembly.Load(loadedActiveAssName);
+                        break;
+                    }
+                }
+                catch (BadImageFormatException)
+                {
+                    // Ignore the assembly not matching, let the next path be searched
                 }
             }
         }
@@ -293,6 +300,8 @@ public class AssemblyResolver : MarshalByRefObject, IDisposable
     {
         AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
         AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve -= CurrentDomain_ReflectionOnlyAssemblyResolve;
+        AppDomain.CurrentDomain.TypeResolve -= CurrentDomain_TypeResolve;
+        AppDomain.CurrentDomain.AssemblyLoad -= CurrentDomain_AssemblyLoad;
     }
 
     /// <summary>
