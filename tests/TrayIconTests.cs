@@ -1,6 +1,7 @@
 extern alias TrayIcon;
 
 using System;
+using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -100,7 +101,8 @@ namespace Security.Tests
             WithInstallFolder(null, () =>
             {
                 var specialFolders = new SystemSpecialFolderFinder();
-                var finder = new AgentInstallationFolderFinder(specialFolders);
+                var finder = new CompositionContainer(new TypeCatalog(typeof(AgentInstallationFolderFinder), typeof(SystemSpecialFolderFinder)))
+                    .GetExportedValue<IAgentInstallationFolderFinder>();
                 string root = Path.Combine(specialFolders.ProgramsFilesFolder, "Dratanor", "Privilege Manager");
 
                 Assert.Equal(Path.Combine(root, "Agents\\Agent"), finder.CoreAgentFolder);
@@ -158,7 +160,7 @@ namespace Security.Tests
             Assert.False(filter.PreFilterMessage(ref mouseMove));
             Assert.Equal(0, filter.Signals);
 
-            var endSession = Msg(0x0016);
+            var endSession = Message.Create(IntPtr.Zero, 0x0016, (IntPtr)1, IntPtr.Zero);
             Assert.False(filter.PreFilterMessage(ref endSession));
             var close = Msg(0x0010);
             Assert.False(filter.PreFilterMessage(ref close));

@@ -12,6 +12,8 @@ namespace Dratanor.Agent.TrayIcon
     {
         private EventWaitHandle Handle { get; }
 
+        private RegisteredWaitHandle Registration { get; }
+
         /// <summary>
         /// Every instance must use the same name. The event is manual-reset, so once set it stays
         /// signalled while any handle is open, and an instance that opens it then is cancelled at
@@ -30,7 +32,7 @@ namespace Dratanor.Agent.TrayIcon
             Handle = handle;
 
             //This registers a ThreadPool work item that will be executed when the named EventWaitHandle is *SET* in ANY instance of the current executable
-            ThreadPool.RegisterWaitForSingleObject(
+            Registration = ThreadPool.RegisterWaitForSingleObject(
                 handle,                     //the named EventWaitHandle that may be set by other instances running
                 (s, to) => { if (!IsCancellationRequested) Cancel(); },        //inside ThreadPool's context, cancel the current instance's CTS
                 null,                       //no state required, action already is enough
@@ -45,13 +47,15 @@ namespace Dratanor.Agent.TrayIcon
         }
 
         /// <summary>
-        /// The named event is closed only on explicit disposal, after the token source itself.
+        /// The named event is closed only on explicit disposal, after the token source itself and
+        /// after the wait is unregistered, so a later signal no longer reaches this source.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
             if (!disposing)
                 return;
+            Registration.Unregister(null);
             Handle.Dispose();
         }
     }

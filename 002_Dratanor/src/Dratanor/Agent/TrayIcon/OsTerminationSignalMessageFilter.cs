@@ -43,8 +43,9 @@ namespace Dratanor.Agent.TrayIcon
 
         public bool PreFilterMessage(ref Message m)
         {
-            // Matches posted messages for any window on this thread, not just the hidden one.
-            if (m.Msg == WM_CLOSE || m.Msg == WM_QUIT || m.Msg == WM_ENDSESSION || m.Msg == WM_DESTROY)
+            // Matches posted messages for any window on this thread, not just the hidden one. A
+            // WM_ENDSESSION whose flag is false tells that the session goes on.
+            if (m.Msg == WM_CLOSE || m.Msg == WM_QUIT || (m.Msg == WM_ENDSESSION && m.WParam != IntPtr.Zero) || m.Msg == WM_DESTROY)
             {
                 OnTerminationSignalDetectedInternal();
             }
@@ -115,7 +116,7 @@ namespace Dratanor.Agent.TrayIcon
 
             protected override void WndProc(ref Message m)
             {
-                if (m.Msg == WM_CLOSE || m.Msg == WM_QUIT || m.Msg == WM_ENDSESSION || m.Msg == WM_DESTROY)
+                if (m.Msg == WM_CLOSE || m.Msg == WM_QUIT || (m.Msg == WM_ENDSESSION && m.WParam != IntPtr.Zero) || m.Msg == WM_DESTROY)
                 {
                     OnCloseEvent?.Invoke(this, EventArgs.Empty);
                 }

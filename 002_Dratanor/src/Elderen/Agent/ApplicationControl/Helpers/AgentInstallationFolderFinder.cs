@@ -14,6 +14,7 @@ namespace Elderen.Agent.ApplicationControl.Helpers
     {
         private readonly ISystemSpecialFolderFinder _systemSpecialFolderFinder;
 
+        [ImportingConstructor]
         public AgentInstallationFolderFinder(ISystemSpecialFolderFinder systemSpecialFolderFinder)
         {
             _systemSpecialFolderFinder = systemSpecialFolderFinder;
