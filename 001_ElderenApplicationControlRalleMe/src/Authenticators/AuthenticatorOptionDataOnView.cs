@@ -165,24 +165,24 @@ namespace Elderen.ApplicationControl.RalleMex.Authenticators
         /// </summary>
         private static AuthenticatorOptionDataOnView ReadDataFromViewResources(Window window)
         {
-            var challtypeAsString = window.Resources["Authenticator_ChallengeType"]?.ToString()?.ToNullWhenEmptyOrWhiteSpace();
+            var challengeType = window.Resources["Authenticator_ChallengeType"]?.ToString()?.ToNullWhenEmptyOrWhiteSpace();
             var message = window.Resources["Authenticator_Message"]?.ToString()?.ToNullWhenEmptyOrWhiteSpace();
-            var entralIdMaxAge = window.Resources["Authenticator_OAuth_ForceReauthenticationAfter"]?.TryConvertToTimeSpan();
+            var forceReauthenticationAfter = window.Resources["Authenticator_OAuth_ForceReauthenticationAfter"]?.TryConvertToTimeSpan();
             var entireAuthenticationProcessTimeout = window.Resources["Authenticator_OAuth_EntireAuthenticationProcessTimeout"]?.TryConvertToTimeSpan();
             var clientId = window.Resources["Authenticator_OAuth_ClientId"]?.ToString()?.ToNullWhenEmptyOrWhiteSpace();
-            var entraId = window.Resources["Authenticator_OAuth_AuthorityUrl"]?.ToString()?.ToNullWhenEmptyOrWhiteSpace();
+            var authorityUrl = window.Resources["Authenticator_OAuth_AuthorityUrl"]?.ToString()?.ToNullWhenEmptyOrWhiteSpace();
             var scopes = window.Resources["Authenticator_OAuth_Scopes"]?.ToString()?.ToNullWhenEmptyOrWhiteSpace();
             var addScopeForPrivmanActionAuth = window.Resources["Authenticator_AddPrivmanActionAuthScope"]?.TryConvertToBool() ?? true;
             var waitTimeBetweenAuthenticationAttempts = window.Resources["Authenticator_WindowsLocalUser_WaitTimeBetweenAuthenticationAttempts"]?.TryConvertToTimeSpan();
 
             return new AuthenticatorOptionDataOnView
             {
-                ChallengeType = challtypeAsString,
+                ChallengeType = challengeType,
                 Message = message,
-                ForceReauthenticationAfter = entralIdMaxAge,
+                ForceReauthenticationAfter = forceReauthenticationAfter,
                 EntireAuthenticationProcessTimeout = entireAuthenticationProcessTimeout,
                 OAuthClientId = clientId,
-                OAuthAuthorityUrl = entraId,
+                OAuthAuthorityUrl = authorityUrl,
                 OAuthScopes = scopes,
                 AddScopeForPrivmanActionAuth = addScopeForPrivmanActionAuth,
                 WaitTimeBetweenAuthenticationAttempts = waitTimeBetweenAuthenticationAttempts,

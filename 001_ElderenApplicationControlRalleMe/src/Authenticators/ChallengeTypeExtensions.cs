@@ -55,9 +55,9 @@ namespace Elderen.ApplicationControl.RalleMex.Authenticators
                     default:
                         // Any integer is cast without a range check, so out-of-range numbers give
                         // undefined enum values and still return true.
-                        if (Int32.TryParse(name, out var _retVal))
+                        if (Int32.TryParse(name, out var number))
                         {
-                            value = (ChallengeType)_retVal;
+                            value = (ChallengeType)number;
                             return true;
                         }
                         break;
@@ -103,9 +103,9 @@ namespace Elderen.ApplicationControl.RalleMex.Authenticators
                     return true;
 
                 default:
-                    if (Int32.TryParse(name, out var _retVal))
+                    if (Int32.TryParse(name, out var number))
                     {
-                        value = (ChallengeType)_retVal;
+                        value = (ChallengeType)number;
                         return true;
                     }
                     break;

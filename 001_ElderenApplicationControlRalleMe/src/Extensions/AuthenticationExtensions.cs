@@ -22,25 +22,25 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
         private static IEnumerable<string> GetGroups(IntPtr token)
         {
             var retVal = new List<string>();
-            AdvApi.GetTokenInformation3(token, AdvApi.TOKEN_INFORMATION_CLASS.TokenGroups, gsb =>
+            AdvApi.GetTokenInformation(token, AdvApi.TOKEN_INFORMATION_CLASS.TokenGroups, tokenGroups =>
             {
-                var p = 0;
-                var groupCount = BitConverter.ToInt32(gsb, 0);
+                var offset = 0;
+                var groupCount = BitConverter.ToInt32(tokenGroups, 0);
                 // The group count is a 4-byte field, but the entry array starts at pointer
                 // alignment, so the offset advances by IntPtr.Size.
-                p += IntPtr.Size;
+                offset += IntPtr.Size;
                 var size = Marshal.SizeOf(typeof(AdvApi.SID_AND_ATTRIBUTES));
-                var groupSize = new byte[size];
+                var groupEntry = new byte[size];
                 for (var n = 0; n < groupCount; n++)
                 {
-                    Array.Copy(gsb, p, groupSize, 0, size);
-                    p += size;
+                    Array.Copy(tokenGroups, offset, groupEntry, 0, size);
+                    offset += size;
                     // Each entry holds the SID pointer in its first IntPtr.Size bytes and the
                     // attribute flags right after it.
-                    var group = IntPtr.Size == 8 ? new IntPtr(BitConverter.ToInt64(groupSize, 0)) : new IntPtr(BitConverter.ToInt32(groupSize, 0));
-                    if ((BitConverter.ToUInt32(groupSize, IntPtr.Size) & AdvApi.SE_GROUP_ENABLED) != 0)
+                    var group = IntPtr.Size == 8 ? new IntPtr(BitConverter.ToInt64(groupEntry, 0)) : new IntPtr(BitConverter.ToInt32(groupEntry, 0));
+                    if ((BitConverter.ToUInt32(groupEntry, IntPtr.Size) & AdvApi.SE_GROUP_ENABLED) != 0)
                     {
-                        string sidString = AdvApi.ConvertSidToStringSid2(group);
+                        string sidString = AdvApi.ConvertSidToStringSid(group);
                         retVal.Add(sidString);
                     }
                 }

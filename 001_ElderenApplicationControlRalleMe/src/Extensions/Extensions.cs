@@ -56,7 +56,7 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
         /// The string that Windows allocates is released with LocalFree in the finally block even
         /// if reading it fails; on failure a Win32Exception carries the last error code.
         /// </summary>
-        public static string? ConvertSidToStringSid2(nint pSid)
+        public static string? ConvertSidToStringSid(nint pSid)
         {
             string? sidStr;
             var sidPtr = IntPtr.Zero;
@@ -80,7 +80,7 @@ namespace Elderen.ApplicationControl.RalleMex.Extensions
             return sidStr;
         }
 
-        public static void GetTokenInformation3(IntPtr token, TOKEN_INFORMATION_CLASS infoClass, Action<byte[]> processData)
+        public static void GetTokenInformation(IntPtr token, TOKEN_INFORMATION_CLASS infoClass, Action<byte[]> processData)
         {
             // The first call passes a zero-length buffer only to learn the needed size; it is
             // expected to fail, so its return value is ignored and only the size is checked.

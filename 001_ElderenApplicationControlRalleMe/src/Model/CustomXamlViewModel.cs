@@ -186,13 +186,11 @@ namespace Elderen.ApplicationControl.RalleMex.Model
                 var authenticator = RalleMex.Authenticators.AuthenticatorFactory.CreateAuthenticator(model);
 
                 Logger.Trace($"{AuthenticationLogMessagePrefix} - Challenge - Authenticator: " + authenticator.ToLogString());
-                var canLogonSilently = await authenticator.CheckIfUserShouldLogonInteractively(cancellationToken);
+                var shouldLogonInteractively = await authenticator.CheckIfUserShouldLogonInteractively(cancellationToken);
 
-                Logger.Info($"{AuthenticationLogMessagePrefix} - Check If User Should Logon Interactively Result:{canLogonSilently}");
+                Logger.Info($"{AuthenticationLogMessagePrefix} - Check If User Should Logon Interactively Result:{shouldLogonInteractively}");
 
-                // The called method reports whether an interactive logon is needed, so its result
-                // is inverted; the local name reads the other way.
-                return !canLogonSilently;
+                return !shouldLogonInteractively;
             }
             catch (OperationCanceledException opex)
             {
@@ -1050,17 +1048,13 @@ namespace Elderen.ApplicationControl.RalleMex.Model
             ((CustomXamlViewModel)sender).OnApprovalStatusPropertyChanged((ApprovalRequestStatusEnum?)e.OldValue);
         }
 
-        /// <summary>
-        /// Registered under the name "IsEndpointApproval", which differs from the field name;
-        /// bindings use the registered name.
-        /// </summary>
-        public static readonly DependencyProperty IsEndpointApprovalApprovedProperty =
+        public static readonly DependencyProperty IsEndpointApprovalProperty =
             DependencyProperty.Register("IsEndpointApproval", typeof(bool), typeof(CustomXamlViewModel), new PropertyMetadata(false, OnIsEndpointApprovalPropertyChanged));
 
         public bool IsEndpointApproval
         {
-            get { return (bool)GetValue(IsEndpointApprovalApprovedProperty); }
-            set { SetValue(IsEndpointApprovalApprovedProperty, value); }
+            get { return (bool)GetValue(IsEndpointApprovalProperty); }
+            set { SetValue(IsEndpointApprovalProperty, value); }
         }
 
         static void OnIsEndpointApprovalPropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
@@ -1563,10 +1557,9 @@ namespace Elderen.ApplicationControl.RalleMex.Model
             {
                 return;
             }
-            var Application = ((App)System.Windows.Application.Current);
             try
             {
-                Application.NotifyUserJustification(this);
+                App.NotifyUserJustification(this);
                 // Polling starts only for approval requests still pending online after the
                 // justification is sent.
                 if (this.IsApprovalRequest && IsPendingOnlineApproval)
@@ -1849,13 +1842,12 @@ namespace Elderen.ApplicationControl.RalleMex.Model
             _isOfflineGenerateRunning = true;
             ContinueWithGenerateOfflineCommand.InvalidateCanExecute();
             Error = String.Empty;
-            var application = ((App)System.Windows.Application.Current);
             // Both offline actions are queued at Background priority on the same UI thread, so
             // they still run on that thread; the flag blocks a second click until the inner
             // Normal-priority callback resets it.
             System.Windows.Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
             {
-                application.GeneratePinCode();
+                App.GeneratePinCode();
                 System.Windows.Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     _isOfflineGenerateRunning = false;
@@ -1870,13 +1862,12 @@ namespace Elderen.ApplicationControl.RalleMex.Model
             _isOfflineVerifyRunning = true;
             ContinueWithOfflineCommand.InvalidateCanExecute();
             Error = String.Empty;
-            var application = ((App)System.Windows.Application.Current);
             // The code is captured before queuing so later typing does not change what gets
             // verified.
             var verifyText = VerifyCodeText;
             System.Windows.Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
             {
-                application.VerifyOfflineApproval(verifyText);
+                App.VerifyOfflineApproval(verifyText);
                 System.Windows.Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     _isOfflineVerifyRunning = false;
@@ -1959,8 +1950,7 @@ namespace Elderen.ApplicationControl.RalleMex.Model
                             case AgentVerifyGroupMembershipViaDCOption.Fail:
                                 // Fail the authentication
                                 IsUserAuthenticated = false;
-                                var noDCException = new Win32Exception(ERROR_NO_LOGON_SERVERS);
-                                SetDataError("Password", noDCException.Message.Trim(new char[] { '\r', '\n' }));
+                                SetDataError("Password", new Win32Exception(ERROR_NO_LOGON_SERVERS).Message.Trim(new char[] { '\r', '\n' }));
                                 break;
 
                             case AgentVerifyGroupMembershipViaDCOption.FallbackToProcessToken:
@@ -1969,16 +1959,14 @@ namespace Elderen.ApplicationControl.RalleMex.Model
                                 {
                                     //Process token group membership check was false. Not a member.
                                     IsUserAuthenticated = false;
-                                    var noDCException1 = new Win32Exception(ERROR_NO_LOGON_SERVERS);
-                                    SetDataError("Password", noDCException1.Message.Trim(new char[] { '\r', '\n' }));
+                                    SetDataError("Password", new Win32Exception(ERROR_NO_LOGON_SERVERS).Message.Trim(new char[] { '\r', '\n' }));
                                 }
                                 break;
 
                             default:
                                 //Unknown option safest to fail the authentication
                                 IsUserAuthenticated = false;
-                                var noDCException2 = new Win32Exception(ERROR_NO_LOGON_SERVERS);
-                                SetDataError("Password", noDCException2.Message.Trim(new char[] { '\r', '\n' }));
+                                SetDataError("Password", new Win32Exception(ERROR_NO_LOGON_SERVERS).Message.Trim(new char[] { '\r', '\n' }));
                                 break;
                         }
 
@@ -2085,12 +2073,11 @@ namespace Elderen.ApplicationControl.RalleMex.Model
 
         private void OnRefreshApprovalCommand(object parameter)
         {
-            var Application = ((App)System.Windows.Application.Current);
             try
             {
                 this.Error = null;
-                Application.RefreshApproval(true);
-                this.ApprovalStatus = Application.GetApprovalStatus();
+                App.RefreshApproval(true);
+                this.ApprovalStatus = App.GetApprovalStatus();
 
                 // Any status other than Approved leaves the request unapproved.
                 IsRequestApproved = ApprovalStatus == ApprovalRequestStatusEnum.Approved;

@@ -17,7 +17,7 @@ internal class OAuth2RedirectIpcManager
 	/// <summary>
 	/// Despite the name this is a TimeSpan and is used as whole milliseconds.
 	/// </summary>
-	public TimeSpan ClientToServerConnectionTimeoutSeconds { get; set; } = TimeSpan.FromSeconds(1);
+	public TimeSpan ClientToServerConnectionTimeout { get; set; } = TimeSpan.FromSeconds(1);
 
 	public OAuth2RedirectIpcManager(string name)
 	{
@@ -30,9 +30,9 @@ internal class OAuth2RedirectIpcManager
 
 		// Only the current user's SID may read and write, and the token owner gets full control;
 		// other accounts cannot open the pipe.
-		PipeAccessRule par3 = new(System.Security.Principal.WindowsIdentity.GetCurrent().User!, PipeAccessRights.ReadWrite, AccessControlType.Allow);
+		PipeAccessRule userAccessRule = new(System.Security.Principal.WindowsIdentity.GetCurrent().User!, PipeAccessRights.ReadWrite, AccessControlType.Allow);
 
-		ps.AddAccessRule(par3);
+		ps.AddAccessRule(userAccessRule);
 		ps.AddAccessRule(new PipeAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().Owner!, PipeAccessRights.FullControl, AccessControlType.Allow));
 
 		using NamedPipeServerStream server = new(
@@ -78,7 +78,7 @@ internal class OAuth2RedirectIpcManager
 		using NamedPipeClientStream pipeStream = new(".", Name, PipeDirection.Out);
 		// Throws a TimeoutException if no server is listening within the timeout, one second by
 		// default.
-		pipeStream.Connect((int)ClientToServerConnectionTimeoutSeconds.TotalMilliseconds);
+		pipeStream.Connect((int)ClientToServerConnectionTimeout.TotalMilliseconds);
 
 		using StreamWriter sw = new(pipeStream) { AutoFlush = true };
 		sw.Write(data);

@@ -6,15 +6,15 @@ namespace Elderen.ApplicationControl.RalleMex.Authenticators.Utils
 {
     internal static class ClaimsPrincipalExtensions
     {
-        public static DateTimeOffset? TokenExpireAt(this ClaimsPrincipal jkwToken) => ClaimsPrincipalExtensions.GetTokenDateTimeClaim(jkwToken, "exp");
+        public static DateTimeOffset? TokenExpireAt(this ClaimsPrincipal principal) => ClaimsPrincipalExtensions.GetTokenDateTimeClaim(principal, "exp");
 
-        public static DateTimeOffset? TokenAuthTimeAt(this ClaimsPrincipal jkwToken) => ClaimsPrincipalExtensions.GetTokenDateTimeClaim(jkwToken, "auth_time");
+        public static DateTimeOffset? TokenAuthTimeAt(this ClaimsPrincipal principal) => ClaimsPrincipalExtensions.GetTokenDateTimeClaim(principal, "auth_time");
 
-        public static DateTimeOffset? TokenIssueAt(this ClaimsPrincipal jkwToken) => ClaimsPrincipalExtensions.GetTokenDateTimeClaim(jkwToken, "iat");
+        public static DateTimeOffset? TokenIssueAt(this ClaimsPrincipal principal) => ClaimsPrincipalExtensions.GetTokenDateTimeClaim(principal, "iat");
 
-        private static DateTimeOffset? GetTokenDateTimeClaim(this ClaimsPrincipal jkwToken, string claimType)
+        private static DateTimeOffset? GetTokenDateTimeClaim(this ClaimsPrincipal principal, string claimType)
         {
-            if (jkwToken?.Claims?.FirstOrDefault(c => c.Type == claimType)?.Value is { } claimValue && long.TryParse(claimValue, out var unixTime))
+            if (principal?.Claims?.FirstOrDefault(c => c.Type == claimType)?.Value is { } claimValue && long.TryParse(claimValue, out var unixTime))
             {
                 return DateTimeOffset.FromUnixTimeSeconds(unixTime);
             }

@@ -43,9 +43,9 @@ public class AssemblyResolver : MarshalByRefObject, IDisposable
     /// shadowCopy flag which decides if we want or not the AppDomain to shadow copy the assemblies
     /// found in the reference paths.
     /// </summary>
-    public AssemblyResolver(IEnumerable<AssemblyResolverPath> pathRegex, bool allowNewer = true, bool shadowCopy = true)
+    public AssemblyResolver(IEnumerable<AssemblyResolverPath> referencePaths, bool allowNewer = true, bool shadowCopy = true)
     {
-        if (pathRegex == null)
+        if (referencePaths == null)
         {
             throw new ArgumentNullException("referencePaths");
         }
@@ -53,7 +53,7 @@ public class AssemblyResolver : MarshalByRefObject, IDisposable
         _allowNewer = allowNewer;
         // Ascending sort, so the lowest Priority is searched first; OrderBy is stable, so equal
         // priorities keep their given order.
-        _referencePaths =  pathRegex.OrderBy(path => path.Priority).ToList();
+        _referencePaths =  referencePaths.OrderBy(path => path.Priority).ToList();
 
         // These handlers are domain-wide, so they fire for every load in the current AppDomain,
         // not just those started by the caller.
