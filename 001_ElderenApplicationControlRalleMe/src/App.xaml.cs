@@ -49,10 +49,10 @@ namespace Elderen.ApplicationControl.RalleMex
         internal static readonly XName OfflineRequestFallbackEnabledXName = XName.Get("{urn://metadata.elderen.com/}OfflineFallbackEnabled");
         internal static readonly XName OfflineRequestChallengeV1PinXName = XName.Get("{urn://metadata.elderen.com/}ChallengeV1");
         internal static readonly XName OfflineRequestVerifyFailureMessageXName = XName.Get("{urn://metadata.elderen.com/}OfflineRequestVerifyFailureMessage");
-        internal static readonly XName AsyncSendApprovalRequestXName = (XName)"{urn://metadata.elderen.com/}AsyncSendApprovalRequest";
-        internal static readonly XName ApproverSid = (XName)"{urn://metadata.elderen.com/}ApproverSid";
-        internal static readonly XName ApproverName = (XName)"{urn://metadata.elderen.com/}ApproverName";
-        internal static readonly XName IsEndpointApproval = (XName)"{urn://metadata.elderen.com/}IsEndpointApproval";
+        internal static readonly XName AsyncSendApprovalRequestXName = "{urn://metadata.elderen.com/}AsyncSendApprovalRequest";
+        internal static readonly XName ApproverSid = "{urn://metadata.elderen.com/}ApproverSid";
+        internal static readonly XName ApproverName = "{urn://metadata.elderen.com/}ApproverName";
+        internal static readonly XName IsEndpointApproval = "{urn://metadata.elderen.com/}IsEndpointApproval";
 
         public static readonly int ErrorExitCode = 100;
 
@@ -276,7 +276,7 @@ namespace Elderen.ApplicationControl.RalleMex
                 return;
             }
 
-            this._policyId = this.GetArgumentValue("policyId") as string;
+            this._policyId = this.GetArgumentValue("policyId");
 
             if (string.IsNullOrEmpty(this._policyId))
             {

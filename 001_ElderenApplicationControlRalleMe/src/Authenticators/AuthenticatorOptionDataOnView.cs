@@ -97,9 +97,9 @@ namespace Elderen.ApplicationControl.RalleMex.Authenticators
 
                 // Besides checking, this step shortens Message in place to at most 32767
                 // characters, so Validate also changes state.
-                if (!string.IsNullOrWhiteSpace(Message) && Message.Length > 32767)
+                if (!string.IsNullOrWhiteSpace(Message) && Message.Length > Windows.WindowsLocalUserAuthenticator.MaxMessageLength)
                 {
-                    Message = Message.Substring(0, 32767);
+                    Message = Message.Substring(0, (int)Windows.WindowsLocalUserAuthenticator.MaxMessageLength);
                 }
             }
         }

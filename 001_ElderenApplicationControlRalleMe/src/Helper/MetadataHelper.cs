@@ -72,8 +72,6 @@ namespace Elderen.ApplicationControl.RalleMex.Helper
 
         private Section GetFormattedSectionWithArgs(Section inputSection, string[] args)
         {
-            var app = (App)Application.Current;
-
             try
             {
                 var range = new System.Windows.Documents.TextRange(inputSection.ContentStart, inputSection.ContentEnd);
@@ -136,9 +134,9 @@ namespace Elderen.ApplicationControl.RalleMex.Helper
             {
                 if (resource is System.Collections.DictionaryEntry entry)
                 {
-                    if (entry.Value is System.Windows.Data.ObjectDataProvider)
+                    if (entry.Value is System.Windows.Data.ObjectDataProvider provider)
                     {
-                        (entry.Value as System.Windows.Data.ObjectDataProvider).Refresh();
+                        provider.Refresh();
                     }
                 }
             }

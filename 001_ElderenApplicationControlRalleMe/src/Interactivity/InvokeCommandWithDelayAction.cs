@@ -80,11 +80,11 @@ namespace Elderen.ApplicationControl.RalleMex.Interactivity
         {
             get
             {
-                return (object)base.GetValue(CommandParameterProperty);
+                return base.GetValue(CommandParameterProperty);
             }
             set
             {
-                base.SetValue(CommandParameterProperty, (object)value);
+                base.SetValue(CommandParameterProperty, value);
             }
         }
 

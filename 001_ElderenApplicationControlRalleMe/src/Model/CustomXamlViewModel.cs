@@ -158,8 +158,7 @@ namespace Elderen.ApplicationControl.RalleMex.Model
 
             // Returns true for every challenge type except Microsoft Entra ID, including unparsed
             // types.
-            bool useSilentResult = challengeType != alwaysShowUiForChallengeType;
-            return useSilentResult;
+            return challengeType != alwaysShowUiForChallengeType;
         }
 
         /// <summary>
@@ -210,10 +209,7 @@ namespace Elderen.ApplicationControl.RalleMex.Model
             return false;
         }
 
-        private bool _isMSIElevateHelper
-        {
-            get; set;
-        }
+        private bool _isMSIElevateHelper;
 
         private App App
         {
@@ -2256,7 +2252,7 @@ namespace Elderen.ApplicationControl.RalleMex.Model
 
             // Time step is 30 seconds: unix time 1700000015 gives step 56666667, and the offset
             // shifts that step by whole windows.
-            var timestamp = Convert.ToInt64(unixTime / 30) + timestampOffset;
+            var timestamp = unixTime / 30 + timestampOffset;
 
             // BitConverter yields little-endian bytes on Windows, so reversing gives the
             // big-endian 8-byte counter that is hashed.
@@ -2274,9 +2270,9 @@ namespace Elderen.ApplicationControl.RalleMex.Model
             var truncatedHash = timestampHash[lastByte] & 0x7F;
 
             truncatedHash <<= 24;
-            truncatedHash |= (int)(timestampHash[lastByte + 1] & 0xFF) << 16;
-            truncatedHash |= (int)(timestampHash[lastByte + 2] & 0xFF) << 8;
-            truncatedHash |= (int)(timestampHash[lastByte + 3] & 0xFF);
+            truncatedHash |= (timestampHash[lastByte + 1] & 0xFF) << 16;
+            truncatedHash |= (timestampHash[lastByte + 2] & 0xFF) << 8;
+            truncatedHash |= (timestampHash[lastByte + 3] & 0xFF);
 
             // Modulo one million keeps six decimal digits, e.g. 1357924680 gives 924680; leading
             // zeros are lost, so a token like 012345 compares as the integer 12345.

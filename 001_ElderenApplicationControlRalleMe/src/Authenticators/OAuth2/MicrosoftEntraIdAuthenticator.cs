@@ -161,8 +161,7 @@ internal sealed class MicrosoftEntraIdAuthenticator : OAuth2AuthenticatorBase, I
             throw new InvalidOperationException();
         }
 
-        var focusedWindowHandle = CurrentFocusedWindowHandle;
-        return await DoChallengeAsync(focusedWindowHandle, cancellationToken);
+        return await DoChallengeAsync(CurrentFocusedWindowHandle, cancellationToken);
     }
 
 

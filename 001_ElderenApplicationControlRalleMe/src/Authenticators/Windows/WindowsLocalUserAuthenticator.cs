@@ -31,7 +31,7 @@ namespace Elderen.ApplicationControl.RalleMex.Authenticators.Windows
         }
 
         // It's always available.
-        public Task<(bool, string)> IsAvailableAsync(CancellationToken cancellationToken = default) => Task.FromResult(((bool, string))(true, string.Empty));
+        public Task<(bool, string)> IsAvailableAsync(CancellationToken cancellationToken = default) => Task.FromResult((true, string.Empty));
 
         // It always logon interactively
         public Task<bool> CheckIfUserShouldLogonInteractively(CancellationToken cancellationToken = default) => Task.FromResult(true);
