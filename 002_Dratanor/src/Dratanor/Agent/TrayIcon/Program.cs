@@ -65,7 +65,7 @@ namespace Dratanor.Agent.TrayIcon
             Application.SetCompatibleTextRenderingDefault(false);
 
             //Check if there is an argument to create a Tray-menu-option to run JIT Elevated Access
-            var isJitIsEnabled = args.Contains("/j");
+            var isJitIsEnabled = args.Contains(AgentInstallationInfo.AgentTrayIconExecutableArgToEnableJitOption);
 
             //[IMPORTANT] Handle some O.S. message-signals that are sent when the O.S. is being shut down or when it requests apps that are running to be stopped
             using var osTerminationMsgListener = new OsTerminationSignalMessageFilter();

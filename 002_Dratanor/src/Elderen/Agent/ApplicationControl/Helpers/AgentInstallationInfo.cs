@@ -22,9 +22,6 @@ namespace Elderen.Agent.ApplicationControl.Helpers
 
         public const string AgentTrayIconExecutableFileName = "Dratanor.Agent.TrayIcon.exe";
 
-        /// <summary>
-        /// Program matches its own "/j" literal, so both must change together.
-        /// </summary>
         public const string AgentTrayIconExecutableArgToEnableJitOption = "/j";
     }
 }
