@@ -15,7 +15,7 @@ internal class OAuth2RedirectIpcManager
 {
 	public string Name { get; }
 	/// <summary>
-	/// Despite the name this is a TimeSpan and is used as whole milliseconds.
+	/// Used as whole milliseconds.
 	/// </summary>
 	public TimeSpan ClientToServerConnectionTimeout { get; set; } = TimeSpan.FromSeconds(1);
 
